@@ -1,0 +1,9 @@
+namespace CallaTro.Helpers
+{
+    enum ConnectionType
+    {
+        PPTP,
+        L2TP,
+        OPENVPN
+    }
+}

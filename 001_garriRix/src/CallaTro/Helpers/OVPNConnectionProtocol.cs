@@ -1,0 +1,8 @@
+namespace CallaTro.Helpers
+{
+    public enum OVPNConnectionProtocol
+    {
+        UDP,
+        TCP
+    }
+}

@@ -1,0 +1,10 @@
+using System.ServiceModel;
+
+namespace garriRix
+{
+
+    enum Commands
+    {
+        GetCredentials
+    }
+}

@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace garriRix
+{
+    [ServiceContract(CallbackContract = typeof(ISettingsEvents))]
+    public interface ISettings
+    {
+        [OperationContract]
+        void InitPaths(string logPath, string userInfoPath);
+    }
+}

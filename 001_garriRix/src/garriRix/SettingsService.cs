@@ -1,0 +1,11 @@
+namespace garriRix
+{
+    public class SettingsService : ISettings
+    {
+        public void InitPaths(string logPath, string userInfoPath)
+        {
+            Helpers.Settings.logPath = logPath;
+            Helpers.Settings.userInfoPath = userInfoPath;
+        }
+    }
+}
