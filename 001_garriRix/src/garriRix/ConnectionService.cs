@@ -105,15 +105,15 @@ namespace garriRix
 
                 switch (connectionType)
                 {
-                    case (int)CallaTroConnectionTypes.VPNPPTP:
+                    case (int)ConnectionType.PPTP:
                         customMTU = mtu;
                         ConnectViaDotRas(connectionType, this.server.host_name);
                         break;
-                    case (int)CallaTroConnectionTypes.VPNL2TP:
+                    case (int)ConnectionType.L2TP:
                         customMTU = mtu;
                         ConnectViaDotRas(connectionType, this.server.host_name);
                         break;
-                    case (int)CallaTroConnectionTypes.VPNStandartUDP:
+                    case (int)ConnectionType.OPENVPN:
                         try
                         {
                             ConnectToOVPN(this.server.host_name, ovpnProtocol);
@@ -142,10 +142,10 @@ namespace garriRix
             string entryName = "";
             switch (connectionType)
             {
-                case (int)CallaTroConnectionTypes.VPNL2TP:
+                case (int)ConnectionType.L2TP:
                     entryName = serverAddress + "-L2TP";
                     break;
-                case (int)CallaTroConnectionTypes.VPNPPTP:
+                case (int)ConnectionType.PPTP:
                     entryName = serverAddress + "-PPTP";
                     break;
             }
@@ -160,7 +160,7 @@ namespace garriRix
             {
                 switch (connectionType)
                 {
-                    case (int)CallaTroConnectionTypes.VPNL2TP:
+                    case (int)ConnectionType.L2TP:
                         entry = RasEntry.CreateVpnEntry(entryName, serverAddress, RasVpnStrategy.L2tpOnly, RasDevice.GetDevices().First(u => ((u.DeviceType == RasDeviceType.Vpn) && (u.Name.ToUpper().Contains("L2TP")))));
                         entry.EncryptionType = RasEncryptionType.RequireMax;
                         entry.Options.UsePreSharedKey = true;
@@ -169,7 +169,7 @@ namespace garriRix
                         rasPhoneBook.Entries.Add(entry);
                         entry.UpdateCredentials(RasPreSharedKey.Client, "PRE_SHARED_KEY_PLACEHOLDER");
                         break;
-                    case (int)CallaTroConnectionTypes.VPNPPTP:
+                    case (int)ConnectionType.PPTP:
                         entry = RasEntry.CreateVpnEntry(entryName, serverAddress, RasVpnStrategy.PptpOnly, RasDevice.GetDevices().First(u => ((u.DeviceType == RasDeviceType.Vpn) && (u.Name.ToUpper().Contains("PPTP")))));
                         entry.EncryptionType = RasEncryptionType.RequireMax;
                         creds = new NetworkCredential(_userInfo.vpn_username, _userInfo.vpn_password);
@@ -514,7 +514,7 @@ namespace garriRix
                     {
                         m_vpn.Disconnect();
                         m_vpn = null;
-                        Directory.Delete(Path.GetDirectoryName(openvpnpath) + "\\OVPNConfig\\", true);
+                        Directory.Delete(Path.Combine(Path.GetDirectoryName(openvpnpath), "OVPNConfig"), true);
                         return;
 
                     }
@@ -531,7 +531,7 @@ namespace garriRix
             try
             {
                 await InitServer(serverAddress, ovpnProtocol);
-                string logPath = Path.Combine(Path.GetDirectoryName(openvpnpath) + "\\OVPNConfig\\", "vpn.log");
+                string logPath = Path.Combine(Path.GetDirectoryName(openvpnpath), "OVPNConfig", "vpn.log");
                 m_vpn = new UserSpaceConnection(openvpnpath, cfgPath, logPath, addLog, 1, false);
                 // Add a handler to handle all state changed notifications
                 m_vpn.State.StateChanged += State_StateChanged;
@@ -563,7 +563,7 @@ namespace garriRix
                 ovpnContent = ovpnContent.Replace("%PASSWORD_FILE%", "password.pwd");
                 ovpnContent = ovpnContent.Replace("%CA_PATH%", "ca.crt");
 
-                cfgPath = Path.Combine(Path.GetDirectoryName(openvpnpath) + "\\OVPNConfig\\", "config.ovpn");
+                cfgPath = Path.Combine(Path.GetDirectoryName(openvpnpath), "OVPNConfig", "config.ovpn");
                 if (!Directory.Exists(Path.GetDirectoryName(cfgPath)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(cfgPath));
@@ -592,7 +592,7 @@ namespace garriRix
 
                 if (certContent == null)
                     LogWriter.WriteToLog("Certificate could not be retrieved. Check Internet Connection and contact Support if the problem persists");
-                certPath = Path.Combine(Path.GetDirectoryName(openvpnpath) + "\\OVPNConfig\\", "ca.crt");
+                certPath = Path.Combine(Path.GetDirectoryName(openvpnpath), "OVPNConfig", "ca.crt");
                 if (!Directory.Exists(Path.GetDirectoryName(certPath)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(certPath));
@@ -609,7 +609,7 @@ namespace garriRix
             try
             {
                 // write password.pwd
-                string passPath = Path.Combine(Path.GetDirectoryName(openvpnpath) + "\\OVPNConfig\\", "password.pwd");
+                string passPath = Path.Combine(Path.GetDirectoryName(openvpnpath), "OVPNConfig", "password.pwd");
                 if (!Directory.Exists(Path.GetDirectoryName(passPath)))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(passPath));

@@ -15,4 +15,8 @@ namespace garriRix
         [OperationContract]
         void SubscribeTestEvent();
     }
+
+    public interface ICredentialsEvents
+    {
+    }
 }

@@ -8,4 +8,8 @@ namespace garriRix
         [OperationContract]
         void InitPaths(string logPath, string userInfoPath);
     }
+
+    public interface ISettingsEvents
+    {
+    }
 }

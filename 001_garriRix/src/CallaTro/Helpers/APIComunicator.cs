@@ -9,7 +9,7 @@ namespace CallaTro.Helpers
 {
     /// <summary>
     /// Wraps one request to the provider's web service; each instance targets one relative path
-    /// (APIUrl) resolved against the fixed base address.
+    /// (APIUrl) resolved against the base address from the APIBaseAddress setting.
     /// </summary>
     public class APIComunicator
     {
@@ -18,7 +18,7 @@ namespace CallaTro.Helpers
         public List<KeyValuePair<string, string>> PostData { get; set; }
         public HttpClient Client { get; set; }
         
-        private const string _baseAddress = "https://www.callatro.example/";
+        private static readonly string _baseAddress = System.Configuration.ConfigurationManager.AppSettings["APIBaseAddress"] ?? "https://www.callatro.example/";
         public static string LoginUrl = "api/v1/auth/login.json";
         public static string RefreshURL = "api/v1/auth/refresh.json";
         public static string StatsByMonthUrl = "api/v1/app/sessions/by-month.json";

@@ -5,7 +5,7 @@ using System.Windows;
 
 namespace CallaTro.Helpers
 {
-    class LogWriter
+    partial class LogWriter
     {
 
         public static async Task<bool> WriteToLog(string message, string path)
@@ -20,28 +20,24 @@ namespace CallaTro.Helpers
                     Directory.CreateDirectory(Path.GetDirectoryName(logPath));
                 }
 
-                // Lines are appended only when the day's file already exists, and true is returned
-                // even when nothing was written.
-                if (File.Exists(logPath))
+                // The first line creates the day's file. It tries up to 100 times, 10 ms apart
+                // (about one second in all), waiting for another writer to release the file, and
+                // true is returned even when nothing was written.
+                for (var i = 0; i < 100; i++)
                 {
-                    // It tries up to 100 times, 10 ms apart (about one second in all), waiting for
-                    // another writer to release the file.
-                    for (var i = 0; i < 100; i++)
+                    if (LogWriter.IsFileReady(logPath))
                     {
-                        if (LogWriter.IsFileReady(logPath))
+                        using (var writer = new StreamWriter(logPath, true))
                         {
-                            using (var writer = new StreamWriter(logPath, true))
-                            {
-                                writer.WriteLine(FormatLogMessage(message));
-                            }                     
-                            break;
-                        }
-                        else
-                        {
-                            await Task.Delay(10);
-                        }
+                            writer.WriteLine(FormatLogMessage(message));
+                        }                     
+                        break;
                     }
-                }    
+                    else
+                    {
+                        await Task.Delay(10);
+                    }
+                }
                 return true;
             }
             catch (Exception ex)
@@ -56,11 +52,10 @@ namespace CallaTro.Helpers
         {
             try
             {
-                using (var inputStream = System.IO.File.Open(sFilename, FileMode.Open, FileAccess.Read, FileShare.None))
+                // Ready means the file, created if missing, opens with exclusive access.
+                using (var inputStream = System.IO.File.Open(sFilename, FileMode.OpenOrCreate, FileAccess.Read, FileShare.None))
                 {
-                    // Ready means the file opens with exclusive access and is not empty, so an
-                    // empty file never counts as ready.
-                    return inputStream.Length > 0;
+                    return true;
                 }
             }
             catch (Exception)
