@@ -60,6 +60,17 @@ namespace Tests
         }
 
         [Fact]
+        public void OpenVpnProgramThatCannotStartRaisesConnectionFailed()
+        {
+            SaveUser("vpn secret");
+            IConnection connection = Client<IConnection>("ConnectionService");
+            connection.SubscribeConnectionFailedEvent();
+            connection.Connect(new TigerServer { host_name = "se1.vpnservice.example", short_name = "se1" }, OPENVPN, OVPNConnectionProtocol.TCP, Path.Combine(Folder, "missing", "openvpn"), 1396);
+            Assert.True(Events.Failed.Wait(20000), Log());
+            Assert.False(connection.IsConnected());
+        }
+
+        [Fact]
         public async Task GetNewTokenWithAWrongPasswordReturnsEmptyAndLeavesTheFile()
         {
             SaveUser("vpn secret", token: "stale", password: "wrong");

@@ -35,7 +35,7 @@ namespace Tests
                 {
                     int pid = int.Parse(File.ReadAllText(LockFile).Trim());
                     if (pid == previous) continue;
-                    ServiceTestBase.Client<ISettings>("SettingsService", new Events()).InitPaths(logs, Path.Combine(logs, "user.info"));
+                    ServiceTestBase.Client<ISettings>("SettingsService", new Events()).InitPaths(Path.Combine(logs, "service"), Path.Combine(logs, "user.info"));
                     ServiceTestBase.Client<ICredentials>("CredentialsService", new Events()).GetCredentials();
                     ServiceTestBase.Client<IConnection>("ConnectionService", new Events()).IsConnected();
                     return pid;

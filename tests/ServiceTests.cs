@@ -38,12 +38,28 @@ namespace Tests
             Assert.DoesNotContain("vpn secret", file);
         }
 
-        private IConnection ConnectPptp()
+        [Fact]
+        public void UserInfoIsNotSavedWithoutCredentials()
         {
-            SaveUser("vpn secret");
+            new Credentials().RemoveCredentials();
+            Assert.False(new UserInformation { username = ApiStandIn.Email }.SaveUserInfo().Result);
+            Assert.False(File.Exists(Path.Combine(Folder, "user.info")));
+            Assert.Contains("No salt and key are stored", Log());
+        }
+
+        private IConnection DialPptp(string vpnPassword)
+        {
+            SaveUser(vpnPassword);
             IConnection connection = Client<IConnection>("ConnectionService");
             connection.SubscribeConnectEvent();
+            connection.SubscribeConnectionFailedEvent();
             Assert.True(connection.Connect(new TigerServer { host_name = "se1.vpnservice.example" }, PPTP, OVPNConnectionProtocol.UDP, "", 1396));
+            return connection;
+        }
+
+        private IConnection ConnectPptp()
+        {
+            IConnection connection = DialPptp("vpn secret");
             Assert.True(Events.Connected.Wait(10000));
             Assert.True(connection.IsConnected());
             return connection;
@@ -70,10 +86,7 @@ namespace Tests
         [Fact]
         public void DialWithAnEmptyVpnPasswordRaisesConnectionFailed()
         {
-            SaveUser("");
-            IConnection connection = Client<IConnection>("ConnectionService");
-            connection.SubscribeConnectionFailedEvent();
-            Assert.True(connection.Connect(new TigerServer { host_name = "se1.vpnservice.example" }, PPTP, OVPNConnectionProtocol.UDP, "", 1396));
+            IConnection connection = DialPptp("");
             Assert.True(Events.Failed.Wait(10000));
             Assert.False(connection.IsConnected());
         }
