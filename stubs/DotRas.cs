@@ -56,28 +56,23 @@ namespace DotRas
         public bool UpdateCredentials(RasPreSharedKey key, string value) => true;
     }
 
-    /// <summary>The user's phone book; entries of one path are shared by every instance in the process.</summary>
+    /// <summary>The user's phone book; its entries are shared by every instance in the process.</summary>
     public class RasPhoneBook
     {
-        private static readonly Dictionary<string, List<RasEntry>> books = new Dictionary<string, List<RasEntry>>();
+        private const string UserPhoneBook = "rasphone.pbk";
+        private static readonly List<RasEntry> entries = new List<RasEntry>();
         public string Path { get; private set; }
         public ICollection<RasEntry> Entries { get; private set; }
 
         public void Open()
         {
-            Path = "rasphone.pbk";
-            lock (books)
-            {
-                if (!books.TryGetValue(Path, out List<RasEntry> entries))
-                    books[Path] = entries = new List<RasEntry>();
-                Entries = entries;
-            }
+            Path = UserPhoneBook;
+            Entries = entries;
         }
 
         internal static RasEntry Find(string path, string name)
         {
-            lock (books)
-                return path != null && books.TryGetValue(path, out List<RasEntry> entries) ? entries.FirstOrDefault(e => e.Name == name) : null;
+            return path == UserPhoneBook ? entries.FirstOrDefault(e => e.Name == name) : null;
         }
     }
 
