@@ -57,7 +57,7 @@ namespace DotRas
     }
 
     /// <summary>The user's phone book; its entries are shared by every instance in the process.</summary>
-    public class RasPhoneBook
+    public class RasPhoneBook : IDisposable
     {
         private const string UserPhoneBook = "rasphone.pbk";
         private static readonly List<RasEntry> entries = new List<RasEntry>();
@@ -74,6 +74,8 @@ namespace DotRas
         {
             return path == UserPhoneBook ? entries.FirstOrDefault(e => e.Name == name) : null;
         }
+
+        public void Dispose() { }
     }
 
     /// <summary>Stands for one dial; it holds the connection once the dial has completed.</summary>
@@ -188,7 +190,7 @@ namespace DotRas
     /// Raises Connected and Disconnected for the connection of its Handle; a dial that completed
     /// before the Handle was set is raised when it is set.
     /// </summary>
-    public class RasConnectionWatcher
+    public class RasConnectionWatcher : IDisposable
     {
         private RasHandle handle;
         private bool connectedRaised, disconnectedRaised;
@@ -208,6 +210,12 @@ namespace DotRas
                 handle.Changed += Check;
                 Check();
             }
+        }
+
+        /// <summary>Stops watching: nothing more is raised.</summary>
+        public void Dispose()
+        {
+            if (handle != null) handle.Changed -= Check;
         }
 
         private void Check()

@@ -1,6 +1,9 @@
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CallaTro.Helpers;
 using CallaTro.Models;
@@ -86,6 +89,47 @@ namespace Tests
             string token = await new APIComunicator(APIComunicator.LoginUrl).GetNewToken();
             string info = await new APIComunicator(APIComunicator.AccountInfo).GetAccountInfo(token);
             Assert.Contains("\"email\":\"" + ApiStandIn.Email + "\"", info);
+        }
+    }
+
+    /// <summary>A web API that logs in but answers Unauthorized to every other call.</summary>
+    public class RefusingApiTests : ServiceTestBase
+    {
+        [Fact]
+        public void OpenVpnConnectWhenTheApiKeepsRefusingFailsWithoutStartingTheProgram()
+        {
+            var api = new HttpListener();
+            api.Prefixes.Add(ConfigurationManager.AppSettings["APIBaseAddress"]);
+            api.Start();
+            Task.Run(() =>
+            {
+                while (api.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = api.GetContext(); }
+                    catch (HttpListenerException) { return; }
+                    bool login = context.Request.Url.AbsolutePath.EndsWith("login.json");
+                    byte[] body = Encoding.UTF8.GetBytes(login ? "{\"status\":\"success\",\"data\":{\"token\":\"new\"}}" : "{\"message\":\"Unauthorized\"}");
+                    context.Response.StatusCode = login ? 200 : 401;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            try
+            {
+                SaveUser("vpn secret", token: "stale");
+                File.Copy("openvpn", Path.Combine(Folder, "openvpn"));
+                IConnection connection = Client<IConnection>("ConnectionService");
+                connection.SubscribeConnectionFailedEvent();
+                connection.Connect(new TigerServer { host_name = "se1.vpnservice.example", short_name = "se1" }, OPENVPN, OVPNConnectionProtocol.UDP, Path.Combine(Folder, "openvpn"), 1396);
+                Assert.True(Events.Failed.Wait(20000), Log());
+                Thread.Sleep(1000);
+                Assert.DoesNotContain("Initializing", Log());
+            }
+            finally
+            {
+                api.Close();
+            }
         }
     }
 }

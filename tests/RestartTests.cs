@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using CallaTro.Helpers;
+using CallaTro.Models;
 using garriRix;
 using Xunit;
 
@@ -73,6 +75,28 @@ namespace Tests
                     Run("kill", pid.ToString());
                     for (int i = 0; i < 100 && Alive(pid); i++) Thread.Sleep(100);
                 }
+            }
+        }
+
+        [Fact]
+        public void DialThatFailsBeforeAnyClientSubscribedLeavesTheServiceRunning()
+        {
+            File.Delete(LockFile);
+            Run("mono-service", "-l:" + LockFile + " garriRix.exe");
+            int pid = WaitForService(0);
+            try
+            {
+                new SettingsService().InitPaths(Path.Combine(logs, "service"), Path.Combine(logs, "user.info"));
+                ServiceTestBase.Client<ICredentials>("CredentialsService", new Events()).SaveCredentials(new Credentials { salt = "salt of the tests", key = "key of the tests" });
+                Assert.True(new UserInformation { username = ApiStandIn.Email, vpn_username = "vpnuser", vpn_password = "" }.SaveUserInfo().Result);
+                ServiceTestBase.Client<IConnection>("ConnectionService", new Events()).Connect(new TigerServer { host_name = "se1.vpnservice.example" }, 0, OVPNConnectionProtocol.UDP, "", 1396);
+                Thread.Sleep(4000); // the failure is reported two seconds after the dial
+                Assert.True(Alive(pid));
+            }
+            finally
+            {
+                Run("kill", pid.ToString());
+                for (int i = 0; i < 100 && Alive(pid); i++) Thread.Sleep(100);
             }
         }
 

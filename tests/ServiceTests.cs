@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.ServiceProcess;
 using CallaTro.Helpers;
 using CallaTro.Models;
@@ -68,10 +70,16 @@ namespace Tests
         [Fact]
         public void PptpConnectRaisesConnectedAndDisconnectEndsIt()
         {
+            var phoneBook = new RasPhoneBook(); // the user's own VPN, dialed before ours
+            phoneBook.Open();
+            phoneBook.Entries.Add(RasEntry.CreateVpnEntry("Office", "vpn.office.example", RasVpnStrategy.PptpOnly, RasDevice.GetDevices()[0]));
+            new RasDialer { PhoneBookPath = phoneBook.Path, EntryName = "Office", Credentials = new System.Net.NetworkCredential("me", "pw") }.DialAsync();
+            Assert.True(SpinWait.SpinUntil(() => RasConnection.GetActiveConnections().Any(), 5000));
             IConnection connection = ConnectPptp();
             connection.Disconnect();
             Assert.False(connection.IsConnected());
-            Assert.Empty(RasConnection.GetActiveConnections());
+            Assert.Equal("Office", RasConnection.GetActiveConnections().Single().EntryName);
+            Assert.Contains("Disconnected", Log());
         }
 
         [Fact]

@@ -75,6 +75,7 @@ namespace garriRix
             }
             foreach (RasEntry rasEntry in entriesToDelete)
                 rasPhoneBook.Entries.Remove(rasEntry);
+            rasPhoneBook.Dispose();
         }
         public  bool IsConnected()
         {
@@ -101,6 +102,7 @@ namespace garriRix
                 this.server = server;
                 ConnectionService.openvpnpath = openvpnpath;
                 IsConnectingStatus = true;
+                watcher?.Dispose();
                 watcher = new RasConnectionWatcher();
 
                 switch (connectionType)
@@ -286,7 +288,7 @@ namespace garriRix
                 IsConnectedStatus = false;
                 IsConnectingStatus = false;
                 await Task.Delay(2000);
-                connectionFailedEvent();
+                connectionFailedEvent?.Invoke();
                 WriteMessage("Cancelled!");
             }
 
@@ -303,7 +305,7 @@ namespace garriRix
                 IsConnectingStatus = false;
                 IsConnectedStatus = false;
                 await Task.Delay(2000);
-                connectionFailedEvent();
+                connectionFailedEvent?.Invoke();
                 WriteMessage(e.Error.Message);
             }
 
@@ -410,6 +412,7 @@ namespace garriRix
             info.Arguments = "interface ipv4 set subinterface \"" + currentEntry.Name.ToString().Replace("\"", "") + "\" mtu=" + mtu + " store=persistent";
             p.StartInfo = info;
             p.Start();
+            p.Dispose();
 
             LogWriter.WriteToLog("MTU set to: " + mtu);
         }
@@ -491,7 +494,7 @@ namespace garriRix
         {
             try
             {
-                RasConnection connection = RasConnection.GetActiveConnections().FirstOrDefault();
+                RasConnection connection = RasConnection.GetActiveConnections().FirstOrDefault(c => rasDialer != null && c.EntryName == rasDialer.EntryName);
                 if (connection != null)
                 {
                     try
@@ -499,7 +502,7 @@ namespace garriRix
                         rasDialer.DialAsyncCancel();
                         connection.HangUp();
                         rasDialer.Dispose();
-                        if (RasConnection.GetActiveConnections().Count() == 0)
+                        if (RasConnection.GetActiveConnections().Count(c => c.EntryName == connection.EntryName) == 0)
                         {
                             IsConnectedStatus = false;
                             LogWriter.WriteToLog("Disconnected");
@@ -531,6 +534,7 @@ namespace garriRix
             try
             {
                 await InitServer(serverAddress, ovpnProtocol);
+                if (!IsConnectingStatus) return; // InitServer failed and has reported it
                 string logPath = Path.Combine(Path.GetDirectoryName(openvpnpath), "OVPNConfig", "vpn.log");
                 m_vpn = new UserSpaceConnection(openvpnpath, cfgPath, logPath, addLog, 1, false);
                 // Add a handler to handle all state changed notifications
@@ -542,7 +546,7 @@ namespace garriRix
             catch (Exception ex)
             {
                 IsConnectingStatus = false;
-                connectionFailedEvent();
+                connectionFailedEvent?.Invoke();
                 LogWriter.WriteErrorToLog(ex);
             }
         }
@@ -577,7 +581,7 @@ namespace garriRix
             catch (Exception ex)
             {
                 IsConnectingStatus = false;
-                connectionFailedEvent();
+                connectionFailedEvent?.Invoke();
                 LogWriter.WriteErrorToLog(ex);
             }
         }

@@ -124,8 +124,7 @@ namespace garriRix
 
 
         /// <summary>
-        /// Any exception ends the remaining steps without a log entry; for example, a failed Kill
-        /// leaves later processes and RAS connections up.
+        /// A failed Kill or HangUp is logged and the remaining steps go on.
         /// </summary>
         private void KillConnections()
         {
@@ -142,7 +141,8 @@ namespace garriRix
                 var openvpnprocesses = Process.GetProcessesByName("openvpn");
                 foreach (var openvpn in openvpnprocesses)
                 {
-                    openvpn.Kill();
+                    using (openvpn)
+                        try { openvpn.Kill(); } catch (Exception e) { LogWriter.WriteErrorToLog(e); }
                 }
 
                 // Hangs up every active dial-up connection, not only ones made through this
@@ -150,12 +150,12 @@ namespace garriRix
                 var connections = RasConnection.GetActiveConnections();
                 foreach (var activeConnection in connections)
                 {
-                    activeConnection.HangUp();
+                    try { activeConnection.HangUp(); } catch (Exception e) { LogWriter.WriteErrorToLog(e); }
                 }
 
                 LogWriter.WriteToLog("Finished cleaning up connections.");
             }
-            catch { }
+            catch (Exception e) { LogWriter.WriteErrorToLog(e); }
         }
 
         protected override void Dispose(bool disposing)

@@ -67,8 +67,9 @@ namespace CallaTro.Helpers
         /// <summary>
         /// Fetches the config for one server short name and protocol, e.g. APIUrl
         /// "api/v1/app/config/openvpn.json" plus "/se1" gives ".../openvpn.json/se1?api_key=...".
+        /// An "Unauthorized" answer after a token refresh is not refreshed again.
         /// </summary>
-        public async System.Threading.Tasks.Task<string> GetOVPNConfig(string shortName, OVPNConnectionProtocol protocol)
+        public async System.Threading.Tasks.Task<string> GetOVPNConfig(string shortName, OVPNConnectionProtocol protocol, bool tokenRefreshed = false)
         {
             try
             {
@@ -78,17 +79,15 @@ namespace CallaTro.Helpers
                 string responseBody = response.Content.ReadAsStringAsync().Result;
 
                 // The body is checked as text, so any response containing "Unauthorized" anywhere
-                // triggers a token refresh.
-                if (responseBody.Contains("Unauthorized")) {
+                // triggers a token refresh, unless this call is the retry after one.
+                if (responseBody.Contains("Unauthorized") && !tokenRefreshed) {
                     LogWriter.WriteToLog("Current token is not valid. Getting new token...");
                     try{
                         string newToken = await GetNewToken();
                         if (!string.IsNullOrEmpty(newToken)) {
                             Token = newToken;
-                            // Retries with the new token; each retry needs a fresh login, and it
-                            // repeats for as long as the server keeps answering "Unauthorized"
-                            // with a non-empty token.
-                            string z = await GetOVPNConfig(shortName, protocol);
+                            // Retries once with the new token.
+                            string z = await GetOVPNConfig(shortName, protocol, true);
                             return z;
                         }
                         else {
@@ -119,19 +118,19 @@ namespace CallaTro.Helpers
         /// <summary>
         /// Same refresh-and-retry flow as GetOVPNConfig, for the CA certificate.
         /// </summary>
-        public async System.Threading.Tasks.Task<string> GetOVPNCert()
+        public async System.Threading.Tasks.Task<string> GetOVPNCert(bool tokenRefreshed = false)
         {
             try
             {
                 HttpResponseMessage response = await Client.GetAsync(APIUrl + "?api_key=" + Token);
                 string responseBody = response.Content.ReadAsStringAsync().Result;
-                if (responseBody.Contains("Unauthorized")) {
+                if (responseBody.Contains("Unauthorized") && !tokenRefreshed) {
                     LogWriter.WriteToLog("Current token is not valid. Getting new token...");
                     try{
                         string newToken = await GetNewToken();
                         if (!string.IsNullOrEmpty(newToken)) {
                             Token = newToken;
-                            string z = await GetOVPNCert();
+                            string z = await GetOVPNCert(true);
                             return z;
                         }
                         else {

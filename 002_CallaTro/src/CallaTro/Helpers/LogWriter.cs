@@ -67,8 +67,7 @@ namespace CallaTro.Helpers
         public static string FormatLogMessage(string message)
         {
             DateTime now = DateTime.Now;
-            // hh is the 12-hour clock with no AM/PM marker.
-            return now.ToString("MMM, dd yyyy - hh:mm:ss") + ":[servicestarter] " + message;           
+            return now.ToString("MMM, dd yyyy - HH:mm:ss") + ":[servicestarter] " + message;           
         }
 
         public static Task<bool> WriteErrorToLog(Exception e, string path)
