@@ -47,6 +47,20 @@ namespace Tests
             throw new TimeoutException("The service did not answer.");
         }
 
+        /// <summary>Starts the service with mono-service, as the README does, and gives its pid.</summary>
+        private int StartService()
+        {
+            File.Delete(LockFile);
+            Run("mono-service", "-l:" + LockFile + " garriRix.exe");
+            return WaitForService(0);
+        }
+
+        private static void Stop(int pid)
+        {
+            Run("kill", pid.ToString());
+            for (int i = 0; i < 100 && Alive(pid); i++) Thread.Sleep(100);
+        }
+
         private string Restart()
         {
             Run("mono", "garriRixRestart.exe " + logs);
@@ -56,9 +70,7 @@ namespace Tests
         [Fact]
         public void RestartStopsAndStartsTheRunningService()
         {
-            File.Delete(LockFile);
-            Run("mono-service", "-l:" + LockFile + " garriRix.exe");
-            int first = WaitForService(0), second = 0;
+            int first = StartService(), second = 0;
             try
             {
                 string log = Restart();
@@ -71,19 +83,14 @@ namespace Tests
             finally
             {
                 foreach (int pid in new[] { first, second }.Where(Alive))
-                {
-                    Run("kill", pid.ToString());
-                    for (int i = 0; i < 100 && Alive(pid); i++) Thread.Sleep(100);
-                }
+                    Stop(pid);
             }
         }
 
         [Fact]
         public void DialThatFailsBeforeAnyClientSubscribedLeavesTheServiceRunning()
         {
-            File.Delete(LockFile);
-            Run("mono-service", "-l:" + LockFile + " garriRix.exe");
-            int pid = WaitForService(0);
+            int pid = StartService();
             try
             {
                 new SettingsService().InitPaths(Path.Combine(logs, "service"), Path.Combine(logs, "user.info"));
@@ -95,8 +102,7 @@ namespace Tests
             }
             finally
             {
-                Run("kill", pid.ToString());
-                for (int i = 0; i < 100 && Alive(pid); i++) Thread.Sleep(100);
+                Stop(pid);
             }
         }
 
