@@ -54,8 +54,7 @@ namespace CallaTro.Helpers
                     // null.
                     Client.Timeout = TimeSpan.FromMilliseconds(10000);
                     HttpResponseMessage response = await Client.PostAsync(APIUrl, c);
-                    string z = response.Content.ReadAsStringAsync().Result;
-                    return z;
+                    return response.Content.ReadAsStringAsync().Result;
             }
             catch (Exception e)
             {
@@ -87,8 +86,7 @@ namespace CallaTro.Helpers
                         if (!string.IsNullOrEmpty(newToken)) {
                             Token = newToken;
                             // Retries once with the new token.
-                            string z = await GetOVPNConfig(shortName, protocol, true);
-                            return z;
+                            return await GetOVPNConfig(shortName, protocol, true);
                         }
                         else {
                             LogWriter.WriteToLog("New token could not be retrieved.");
@@ -130,8 +128,7 @@ namespace CallaTro.Helpers
                         string newToken = await GetNewToken();
                         if (!string.IsNullOrEmpty(newToken)) {
                             Token = newToken;
-                            string z = await GetOVPNCert(true);
-                            return z;
+                            return await GetOVPNCert(true);
                         }
                         else {
                             LogWriter.WriteToLog("New token could not be retrieved.");
@@ -165,8 +162,7 @@ namespace CallaTro.Helpers
             try
             {
                 HttpResponseMessage response = await Client.GetAsync(APIUrl + token);
-                string responseBody = response.Content.ReadAsStringAsync().Result;
-                return responseBody;
+                return response.Content.ReadAsStringAsync().Result;
 
             }
             catch (Exception e)
@@ -186,11 +182,11 @@ namespace CallaTro.Helpers
             try
             {
                 UserInformation _info = UserInformation.GetCurrentUserInfo();
-                APIComunicator loginTest = new APIComunicator(APIComunicator.LoginUrl);
-                loginTest.PostData.Add(new KeyValuePair<string, string>("email", _info.username));
-                loginTest.PostData.Add(new KeyValuePair<string, string>("password", _info.password));
+                APIComunicator login = new APIComunicator(APIComunicator.LoginUrl);
+                login.PostData.Add(new KeyValuePair<string, string>("email", _info.username));
+                login.PostData.Add(new KeyValuePair<string, string>("password", _info.password));
 
-                String response = await loginTest.CallAPI();
+                String response = await login.CallAPI();
 
                 // A null response from CallAPI deserializes to null, which the check below treats
                 // as failure.

@@ -63,8 +63,8 @@ namespace CallaTro.Helpers
         /// </summary>
         public void RemoveCredentials()
         {
-            var key = new Credential {Target = "tigerSalt"};
-            key.Delete();
+            var salt = new Credential {Target = "tigerSalt"};
+            salt.Delete();
         }
     }
 }
