@@ -166,16 +166,12 @@ namespace garriRix
                         entry = RasEntry.CreateVpnEntry(entryName, serverAddress, RasVpnStrategy.L2tpOnly, RasDevice.GetDevices().First(u => ((u.DeviceType == RasDeviceType.Vpn) && (u.Name.ToUpper().Contains("L2TP")))));
                         entry.EncryptionType = RasEncryptionType.RequireMax;
                         entry.Options.UsePreSharedKey = true;
-                        NetworkCredential creds = new NetworkCredential(_userInfo.vpn_username, _userInfo.vpn_password);
-
                         rasPhoneBook.Entries.Add(entry);
                         entry.UpdateCredentials(RasPreSharedKey.Client, "PRE_SHARED_KEY_PLACEHOLDER");
                         break;
                     case (int)ConnectionType.PPTP:
                         entry = RasEntry.CreateVpnEntry(entryName, serverAddress, RasVpnStrategy.PptpOnly, RasDevice.GetDevices().First(u => ((u.DeviceType == RasDeviceType.Vpn) && (u.Name.ToUpper().Contains("PPTP")))));
                         entry.EncryptionType = RasEncryptionType.RequireMax;
-                        creds = new NetworkCredential(_userInfo.vpn_username, _userInfo.vpn_password);
-
                         rasPhoneBook.Entries.Add(entry);
                         entry.UpdateCredentials(RasPreSharedKey.Client, "PRE_SHARED_KEY_PLACEHOLDER");
 
@@ -215,8 +211,7 @@ namespace garriRix
                     WriteMessage("The communication port has been opened successfully.");
                     break;
                 case RasConnectionState.ConnectDevice:
-                    string deviceName = this.currentEntry.Device.Name;
-                    WriteMessage(string.Format("'{0}' is trying to  connect.", deviceName));
+                    WriteMessage(string.Format("'{0}' is trying to  connect.", this.currentEntry.Device.Name));
                     break;
                 case RasConnectionState.DeviceConnected:
                     WriteMessage(string.Format("'{0}' has connected successfully.", this.currentEntry.Device.Name));
@@ -264,9 +259,8 @@ namespace garriRix
                     WriteMessage("The client is waiting for an incoming call from the remote access server.");
                     break;
                 case RasConnectionState.Projected:
-                    System.Collections.ObjectModel.ReadOnlyCollection<RasConnection> connections = RasConnection.GetActiveConnections();
-                    RasConnection connection = connections.Where(c => c.EntryName == this.currentEntry.Name).FirstOrDefault();
-                    object projectionInfo = connection.GetProjectionInfo(RasProjectionType.IP);
+                    RasConnection connection = RasConnection.GetActiveConnections().Where(c => c.EntryName == this.currentEntry.Name).FirstOrDefault();
+                    connection.GetProjectionInfo(RasProjectionType.IP);
                     WriteMessage("Projection result information is available");
                     break;
                 case RasConnectionState.Interactive:
@@ -320,9 +314,9 @@ namespace garriRix
                 watcher.EnableRaisingEvents = true;
                 watcher.Handle = rasHandle;
             }
-            catch (Exception m_ex)
+            catch (Exception ex)
             {
-                LogWriter.WriteErrorToLog(m_ex);
+                LogWriter.WriteErrorToLog(ex);
             }
 
         }
@@ -370,7 +364,7 @@ namespace garriRix
                 {
                     LogWriter.WriteToLog("MTU could not be set.");
                 }
-                 WriteMessage(e.Connection.EntryName + " connected via " + currentEntry.Device.Name.ToString());
+                 WriteMessage(e.Connection.EntryName + " connected via " + currentEntry.Device.Name);
             }
             catch (Exception ex)
             {
@@ -409,7 +403,7 @@ namespace garriRix
             System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo();
             info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
             info.FileName = "netsh";
-            info.Arguments = "interface ipv4 set subinterface \"" + currentEntry.Name.ToString().Replace("\"", "") + "\" mtu=" + mtu + " store=persistent";
+            info.Arguments = "interface ipv4 set subinterface \"" + currentEntry.Name.Replace("\"", "") + "\" mtu=" + mtu + " store=persistent";
             p.StartInfo = info;
             p.Start();
             p.Dispose();
@@ -474,14 +468,14 @@ namespace garriRix
                 watcher.Connected -= watcher_Connected;
                 watcher.Disconnected -= watcher_Disconnected;
             }
-            catch (Exception m_ex)
+            catch (Exception ex)
             {
-                LogWriter.WriteErrorToLog(m_ex);
+                LogWriter.WriteErrorToLog(ex);
             }
         }
         private void WriteMessage(string message)
         {
-            LogWriter .WriteToLog(message);
+            LogWriter.WriteToLog(message);
             
         }
 
@@ -509,7 +503,7 @@ namespace garriRix
                             CleanPhbk();
                         }
                     }
-                    catch (Exception eip) { LogWriter.WriteErrorToLog(eip); }
+                    catch (Exception ex) { LogWriter.WriteErrorToLog(ex); }
                 }
                 if (m_vpn != null)
                 {
@@ -558,8 +552,7 @@ namespace garriRix
                 InitUserPass();
                 APIComunicator OVPNConfigAPI = new APIComunicator(APIComunicator.OVPNConfig);
                 OVPNConfigAPI.Token = UserInformation.GetCurrentUserInfo().token;
-                string ovpnContent = "";
-                ovpnContent = await OVPNConfigAPI.GetOVPNConfig(server.short_name, ovpnProtocol);
+                string ovpnContent = await OVPNConfigAPI.GetOVPNConfig(server.short_name, ovpnProtocol);
                 if (ovpnContent == null)
                 {
                     LogWriter.WriteToLog("OVPN Config could not be retrieved. Check Internet Connection and contact Support if the problem persists");
@@ -705,19 +698,19 @@ namespace garriRix
         public void SubscribeConnectEvent()
         {
             IConnectionEvents connectEvents = OperationContext.Current.GetCallbackChannel<IConnectionEvents>();
-            connectedEvent = new Action(connectEvents.ConnectedEvent);
+            connectedEvent = connectEvents.ConnectedEvent;
 
         }
         public void SubscribeDisconnectEvent()
         {
             IConnectionEvents connectEvents = OperationContext.Current.GetCallbackChannel<IConnectionEvents>();
-            disconnectedEvent = new Action(connectEvents.DisconnectedEvent);
+            disconnectedEvent = connectEvents.DisconnectedEvent;
 
         }
         public void SubscribeConnectionFailedEvent()
         {
             IConnectionEvents connectEvents = OperationContext.Current.GetCallbackChannel<IConnectionEvents>();
-            connectionFailedEvent = new Action(connectEvents.ConnectionFailed);
+            connectionFailedEvent = connectEvents.ConnectionFailed;
 
         }
 

@@ -63,8 +63,7 @@ namespace garriRix
 
                 // Subscribed only after all three hosts open, so a failed Open leaves no crash
                 // handler attached.
-                var currentDomain = AppDomain.CurrentDomain;
-                currentDomain.UnhandledException += new UnhandledExceptionEventHandler(currentDomain_UnhandledException);
+                AppDomain.CurrentDomain.UnhandledException += currentDomain_UnhandledException;
             }
             catch (Exception e)
             {
