@@ -94,8 +94,7 @@ namespace Tests
             try
             {
                 new SettingsService().InitPaths(Path.Combine(logs, "service"), Path.Combine(logs, "user.info"));
-                ServiceTestBase.Client<ICredentials>("CredentialsService", new Events()).SaveCredentials(new Credentials { salt = "salt of the tests", key = "key of the tests" });
-                Assert.True(new UserInformation { username = ApiStandIn.Email, vpn_username = "vpnuser", vpn_password = "" }.SaveUserInfo().Result);
+                ServiceTestBase.SaveUser(vpnPassword: "");
                 ServiceTestBase.Client<IConnection>("ConnectionService", new Events()).Connect(new TigerServer { host_name = "se1.vpnservice.example" }, 0, OVPNConnectionProtocol.UDP, "", 1396);
                 Thread.Sleep(4000); // the failure is reported two seconds after the dial
                 Assert.True(Alive(pid));

@@ -61,9 +61,9 @@ namespace Tests
         protected T Client<T>(string service) => Client<T>(service, Events);
 
         /// <summary>Stores the credentials and then the user info with them, as the client does before Connect.</summary>
-        protected void SaveUser(string vpnPassword, string token = "", string password = ApiStandIn.Password)
+        public static void SaveUser(string vpnPassword, string token = "", string password = ApiStandIn.Password)
         {
-            Client<ICredentials>("CredentialsService").SaveCredentials(new Credentials { salt = "salt of the tests", key = "key of the tests" });
+            Client<ICredentials>("CredentialsService", new Events()).SaveCredentials(new Credentials { salt = "salt of the tests", key = "key of the tests" });
             var info = new UserInformation { username = ApiStandIn.Email, password = password, token = token, vpn_username = "vpnuser", vpn_password = vpnPassword };
             Assert.True(info.SaveUserInfo().Result);
         }
